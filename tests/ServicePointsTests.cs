@@ -42,24 +42,24 @@ namespace IoTLoad.Tests
             return port;
         }
 
-        // Runs the call, closing each MessageBox it shows; gives the number of boxes closed
-        private static int ClosingMessageBoxes(Action call)
+        // Runs the call, closing each MessageBox it shows; gives the texts of the boxes (as Mono's box holds them)
+        private static List<string> ClosingMessageBoxes(Action call)
         {
-            int closed = 0;
+            List<string> shown = new List<string>();
             using (Timer timer = new Timer { Interval = 200 })
             {
                 timer.Tick += (sender, e) =>
                 {
                     foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                     {
+                        shown.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
                         form.Close();
-                        closed++;
                     }
                 };
                 timer.Start();
                 call();
             }
-            return closed;
+            return shown;
         }
 
         private static ServerProfile Profile(int port, string authorization)
@@ -94,10 +94,10 @@ namespace IoTLoad.Tests
         {
             bool result = true;
             string aisVersion = "", defaultEnvironment = "", defaultRole = "";
-            Assert.Equal(1, ClosingMessageBoxes(() => result = points.testConnection("127.0.0.1", port.ToString(), "jde", "wrong", false, ref aisVersion, ref defaultEnvironment, ref defaultRole)));
+            Assert.Contains("not valid", Assert.Single(ClosingMessageBoxes(() => result = points.testConnection("127.0.0.1", port.ToString(), "jde", "wrong", false, ref aisVersion, ref defaultEnvironment, ref defaultRole))));
             Assert.False(result);
             result = true;
-            Assert.Equal(1, ClosingMessageBoxes(() => result = points.testConnection("127.0.0.1", FreePort().ToString(), "jde", "secret", false, ref aisVersion, ref defaultEnvironment, ref defaultRole)));
+            Assert.Single(ClosingMessageBoxes(() => result = points.testConnection("127.0.0.1", FreePort().ToString(), "jde", "secret", false, ref aisVersion, ref defaultEnvironment, ref defaultRole)));
             Assert.False(result);
         }
 
@@ -106,10 +106,10 @@ namespace IoTLoad.Tests
         {
             bool result = false;
             ServerProfile profile = Profile(port, Basic("jde:secret"));
-            Assert.Equal(1, ClosingMessageBoxes(() => result = points.refreshCache(ref profile)));
+            Assert.Equal("Server cache successfully refreshed.", Assert.Single(ClosingMessageBoxes(() => result = points.refreshCache(ref profile))));
             Assert.True(result);
             profile = Profile(port, Basic("jde:wrong"));
-            Assert.Equal(1, ClosingMessageBoxes(() => result = points.refreshCache(ref profile)));
+            Assert.StartsWith("Refresh cache service is not available. Server Response: ", Assert.Single(ClosingMessageBoxes(() => result = points.refreshCache(ref profile))));
             Assert.False(result);
         }
 
