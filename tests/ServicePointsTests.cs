@@ -129,7 +129,7 @@ namespace IoTLoad.Tests
         {
             clsIniFile.SetIniValue("AddIn Settings", "License Server", new Simple3Des(clsUtility.LicenseServerUrlPwd).EncryptData("http://127.0.0.1:" + port + "/"));
             clsIniFile.SetIniValue("AddIn Settings", clsUtility.keyValidLicense, "KEY-1");
-            string yesterday = DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy");
+            string yesterday = DateTime.Today.AddDays(-1).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             Assert.False(points.checkLicense("Load", "jde", 10, 2));
             Assert.Equal(yesterday, clsUtility.expiration);
             Assert.Equal(yesterday, clsIniFile.GetIniValue("AddIn Settings", clsUtility.keyExpiration, ""));
