@@ -124,7 +124,7 @@ namespace IoTLoad
                         objHTTP.Open("POST", TokenCancelURL, false);
                         objHTTP.SetRequestHeader("Content-type", "application/json");
                         objHTTP.SetRequestHeader("Accept", "application/json");
-                        objHTTP.Send("{" + tokenKey + "}");
+                        objHTTP.Send(JsonConvert.SerializeObject(new { token = tokenKey }));
                         logger.Debug("testConnection - Token released.");
                         testConnectionRet = true;
                     }

@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
@@ -101,9 +102,22 @@ namespace Servers
                     }
                     break;
                 case "POST /jderest/tokenrequest/logout":
-                    // The token comes as "{token}"
-                    tokens.Remove(body.Trim('{', '}', ' '));
-                    answer = new { message = "Token released." };
+                    // The token comes as {"token": "..."}
+                    string released = null;
+                    try
+                    {
+                        released = (string)JObject.Parse(body)["token"];
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                    if (released != null && tokens.Remove(released))
+                        answer = new { message = "Token released." };
+                    else
+                    {
+                        status = 400;
+                        answer = new { message = "The token is not valid." };
+                    }
                     break;
                 case "GET /jderest/adminservice":
                     status = user != null ? 200 : 401;
