@@ -48,13 +48,10 @@ namespace IoTLoad
                 if (objHTTP.Status == 200)
                     testConnectionRet = true;
             }
-            catch (Exception exception1)
+            catch (Exception Ex)
             {
-                ProjectData.SetProjectError(exception1);
-                Exception Ex = exception1;
                 testConnectionRet = false;
                 logger.Error("testConnectionFast - " + Ex.Message);
-                ProjectData.ClearProjectError();
             }
             finally
             {
@@ -137,14 +134,11 @@ namespace IoTLoad
                 else
                     MessageBox.Show("Server is not reachable.");
             }
-            catch (Exception exception1)
+            catch (Exception Ex)
             {
-                ProjectData.SetProjectError(exception1);
-                Exception Ex = exception1;
                 testConnectionRet = false;
                 logger.Error("testConnection - " + Ex.Message);
                 MessageBox.Show(Ex.Message);
-                ProjectData.ClearProjectError();
             }
             finally
             {
@@ -198,13 +192,10 @@ namespace IoTLoad
                     logger.Error("refreshCache - Authorization key was blank. Can't connect to server.");
                 }
             }
-            catch (Exception exception1)
+            catch (Exception Ex)
             {
-                ProjectData.SetProjectError(exception1);
-                Exception Ex = exception1;
                 logger.Error("refreshCache - " + Ex.Message);
                 MessageBox.Show("Error encountered while refreshing cache, please check logs for more details.", clsUtility.dialogTitle);
-                ProjectData.ClearProjectError();
             }
             finally
             {
