@@ -84,15 +84,15 @@ namespace IoTLoad
                 objHTTP.Send();
                 if (objHTTP.Status == 200)
                 {
-                    JObject o1 = JObject.Parse(objHTTP.ResponseText);
-                    aisVersion = o1["aisVersion"].ToString();
+                    JObject defaultConfig = JObject.Parse(objHTTP.ResponseText);
+                    aisVersion = defaultConfig["aisVersion"].ToString();
 
                     // AIS Version comes as "EnterpriseOne 9.2.X.X"
                     if (Strings.Left(aisVersion, 13) == "EnterpriseOne")
                         aisVersion = Strings.Trim(Strings.Mid(aisVersion, 14, Strings.Len(aisVersion) - 13));
 
-                    defaultEnvironment = o1["defaultEnvironment"].ToString();
-                    defaultRole = o1["defaultRole"].ToString();
+                    defaultEnvironment = defaultConfig["defaultEnvironment"].ToString();
+                    defaultRole = defaultConfig["defaultRole"].ToString();
 
                     string TokenURL;
                     if (sslEnabled)
@@ -113,8 +113,8 @@ namespace IoTLoad
 
                     if (objHTTP.Status == 200)
                     {
-                        JObject o2 = JObject.Parse(objHTTP.ResponseText);
-                        string tokenKey = o2["userInfo"]["token"].ToString();
+                        JObject tokenResponse = JObject.Parse(objHTTP.ResponseText);
+                        string tokenKey = tokenResponse["userInfo"]["token"].ToString();
                         logger.Debug("testConnection - Token received.");
 
                         // Send the cancel token request
@@ -178,15 +178,15 @@ namespace IoTLoad
                     // message is  {"message": "Server cache succecssfully refreshed."}
                     if (objHTTP.Status == 200)
                     {
-                        JObject o1 = JObject.Parse(objHTTP.ResponseText);
+                        JObject response = JObject.Parse(objHTTP.ResponseText);
                         refreshCacheRet = true;
-                        MessageBox.Show(o1["message"].ToString());
+                        MessageBox.Show(response["message"].ToString());
                     } else {
                         refreshCacheRet = false;
-                        JObject o1 = JObject.Parse(objHTTP.ResponseText);
+                        JObject response = JObject.Parse(objHTTP.ResponseText);
                         logger.Error("refreshCache - Recieved HTTP status: " + Conversions.ToString(objHTTP.Status));
-                        logger.Error("refreshCache - Recieved HTTP status: " + o1["message"].ToString());
-                        MessageBox.Show("Refresh cache service is not available. Server Response: " + o1["message"].ToString(), clsUtility.dialogTitle);
+                        logger.Error("refreshCache - Recieved HTTP status: " + response["message"].ToString());
+                        MessageBox.Show("Refresh cache service is not available. Server Response: " + response["message"].ToString(), clsUtility.dialogTitle);
                     }
                 } else {
                     logger.Error("refreshCache - Authorization key was blank. Can't connect to server.");
