@@ -44,7 +44,7 @@ namespace IoTLoad
                 objHTTP.SetTimeouts(2000, 2000, 2000, 2000);
 
                 objHTTP.Send();
-                logger.Info("testConnectionFast objHTTP.Status - " + Conversions.ToString(objHTTP.Status));
+                logger.Info("testConnectionFast objHTTP.Status - " + objHTTP.Status);
                 if (objHTTP.Status == 200)
                     testConnectionRet = true;
             }
@@ -126,7 +126,7 @@ namespace IoTLoad
                         testConnectionRet = true;
                     }
                     else {
-                        logger.Info("testConnection - Token Request - objHTTP.Status: " + Conversions.ToString(objHTTP.Status));
+                        logger.Info("testConnection - Token Request - objHTTP.Status: " + objHTTP.Status);
                         logger.Info("testConnection - Token Request - objHTTP.ResponseText: " + objHTTP.ResponseText);
                         MessageBox.Show(JObject.Parse(objHTTP.ResponseText)["message"].ToString());
                     }
@@ -172,7 +172,7 @@ namespace IoTLoad
                     objHTTP.SetRequestHeader("Authorization", "Basic " + server.authorization);
                     objHTTP.Send();
 
-                    logger.Debug("refreshCache - Sent Request, HTTP Status: " + Conversions.ToString(objHTTP.Status));
+                    logger.Debug("refreshCache - Sent Request, HTTP Status: " + objHTTP.Status);
                     logger.Debug("refreshCache - Sent Request, HTTP Response: " + objHTTP.ResponseText);
                 
                     // message is  {"message": "Server cache succecssfully refreshed."}
@@ -184,7 +184,7 @@ namespace IoTLoad
                     } else {
                         refreshCacheRet = false;
                         JObject response = JObject.Parse(objHTTP.ResponseText);
-                        logger.Error("refreshCache - Recieved HTTP status: " + Conversions.ToString(objHTTP.Status));
+                        logger.Error("refreshCache - Recieved HTTP status: " + objHTTP.Status);
                         logger.Error("refreshCache - Recieved HTTP status: " + response["message"].ToString());
                         MessageBox.Show("Refresh cache service is not available. Server Response: " + response["message"].ToString(), clsUtility.dialogTitle);
                     }
